@@ -96,6 +96,7 @@ public static class Program
                     MapSurfaceVisibility.Apply(args[1]); output.Write(MapSurfaceVisibility.LastReport);
                     break;
                 case "ciel-rad":
+                    if (File.Exists(args[2]) || !Directory.Exists(Path.GetDirectoryName(Path.GetFullPath(args[2])))) throw new IOException("Instantané déjà présent ou dossier absent, carte inchangée : " + args[2]);
                     var snapshot = SkyLightingHelper.Apply(args[1], box.Take(3).ToArray(), box.Skip(3).ToArray());
                     SkyLightingHelper.SaveSnapshot(args[2], snapshot); output.Write(SkyLightingHelper.LastReport);
                     break;

@@ -58,7 +58,7 @@ public static class SourceSpriteResources
             expected[path] = f;
         }
         if (expected.Count != 19 || Convert.ToInt32(m["recovered_resources"]) != 19) throw new IOException("Fermeture de halos incomplète.");
-        string root = Path.GetFullPath(privateDirectory);
+        string root = Path.GetFullPath(privateDirectory).TrimEnd(Path.DirectorySeparatorChar);
         Directory.CreateDirectory(root);
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         using (var source = new MemoryStream(zip))

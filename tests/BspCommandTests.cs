@@ -148,7 +148,7 @@ public class BspCommandTests
             {"embedded_zip_sha256", T.Sha(zip)}, {"recovered_resources", 19},
             {"files", files.Select(f => new Dictionary<string, object> { {"path", f.Key}, {"runtime_sha_match", true}, {"source_bytes_unchanged", true}, {"sha256", T.Sha(f.Value)}, {"runtime_mounted_sha256", T.Sha(f.Value)}, {"size", f.Value.Length} }).ToArray()} };
         string json = T.Write(dir, "preuve.json", T.Json(proof)), privateDir = Path.Combine(dir, "privé");
-        var r = T.Run("halos", vmf, json, archive, privateDir);
+        var r = T.Run("halos", vmf, json, archive, privateDir + Path.DirectorySeparatorChar);
         Assert.Equal(0, r.Code); Assert.Contains("Ressources exactes montées et certifiées : 19 (10 VMT,9 VTF)", r.Output);
         string copy = Path.Combine(privateDir, "materials", "sprites", "glow12.vtf");
         Assert.Contains("materials/sprites/glow12.vtf -> " + copy, r.Output); Assert.Equal(files["materials/sprites/glow12.vtf"], File.ReadAllBytes(copy));
@@ -175,6 +175,9 @@ public class BspCommandTests
     {
         string dir = T.Dir(), bsp = T.Write(dir, "carte.bsp", SkyMap().Build()), snapshot = Path.Combine(dir, "ciel.snap");
         byte[] original = File.ReadAllBytes(bsp);
+        string taken = T.Write(dir, "pris.snap", T.Utf8("autre"));
+        var kept = T.Run("ciel-rad", bsp, taken, "-1000", "-1000", "-500", "1000", "1000", "2000");
+        Assert.Equal(1, kept.Code); Assert.Equal("Instantané déjà présent ou dossier absent, carte inchangée : " + taken, kept.Error.Trim()); Assert.Equal(original, File.ReadAllBytes(bsp));
         var r = T.Run("ciel-rad", bsp, snapshot, "-1000", "-1000", "-500", "1000", "1000", "2000");
         Assert.Equal(0, r.Code); Assert.StartsWith("Ciel temporaire pour le calcul d'éclairage : 6 faces SKY", r.Output);
         byte[] lit = File.ReadAllBytes(bsp);

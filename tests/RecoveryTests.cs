@@ -75,15 +75,20 @@ public class RecoveryTests
         Assert.Throws<IOException>(() => WorldlightRecovery.Apply(T.Write(dir, "v19.bsp", bsp.Build()), Map, "/usr/bin/7z"));
     }
 
-    /// <summary>The .lzma file comes from xz-utils: Debian's p7zip-full unpacks .lzma but cannot create it (E_NOTIMPL).</summary>
+    /// <summary>The records as an LZMA lump 54. The .lzma file comes from xz-utils: Debian's p7zip-full unpacks .lzma but cannot create it (E_NOTIMPL).</summary>
+    internal static Bsp Lzma(Bsp bsp, string dir)
+    {
+        byte[] raw = Records(); T.Write(dir, "w.bin", raw);
+        using (var p = Process.Start(new ProcessStartInfo("xz", "--format=lzma -k w.bin") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true })) { p.StandardOutput.ReadToEnd(); p.WaitForExit(); Assert.Equal(0, p.ExitCode); }
+        byte[] lzma = File.ReadAllBytes(Path.Combine(dir, "w.bin.lzma")); bsp.FourCC[54] = raw.Length;
+        bsp.Lumps[54] = T.B(w => { w.Name("LZMA", 4); w.Write(raw.Length); w.Write(lzma.Length - 13); w.Write(lzma, 0, 5); w.Write(lzma, 13, lzma.Length - 13); });
+        return bsp;
+    }
+
     [Fact]
     public void AnLzmaCompressedHdrWorldlightLumpIsReadThrough7Zip()
     {
-        string dir = T.Dir(); byte[] raw = Records(); T.Write(dir, "w.bin", raw);
-        using (var p = Process.Start(new ProcessStartInfo("xz", "--format=lzma -k w.bin") { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardOutput = true })) { p.StandardOutput.ReadToEnd(); p.WaitForExit(); Assert.Equal(0, p.ExitCode); }
-        byte[] lzma = File.ReadAllBytes(Path.Combine(dir, "w.bin.lzma"));
-        var bsp = new Bsp(); bsp.FourCC[54] = raw.Length;
-        bsp.Lumps[54] = T.B(w => { w.Name("LZMA", 4); w.Write(raw.Length); w.Write(lzma.Length - 13); w.Write(lzma, 0, 5); w.Write(lzma, 13, lzma.Length - 13); });
+        string dir = T.Dir(); var bsp = Lzma(new Bsp(), dir);
         string output = WorldlightRecovery.Apply(T.Write(dir, "carte.bsp", bsp.Build()), Map, "/usr/bin/7z");
         Assert.Equal(new[] { "light", "light_spot" }, Added(output).Select(l => l["classname"]));
         Assert.Equal(54, T.Parse(WorldlightRecovery.LastManifestJson)["lump"]);

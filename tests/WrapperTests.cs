@@ -36,7 +36,7 @@ public class WrapperTests
     {
         string root = T.Dir(), launcher = Install(root, File.ReadAllBytes(Path.Combine(Root, "..", "shared", "bspsrc", "bspsrc.bat")));
         Directory.CreateDirectory(Path.Combine(root, "work", "Diagnostic")); Directory.CreateDirectory(Path.Combine(root, "work", "out"));
-        var map = new Bsp(); map.Lumps[0] = T.Utf8(Entities); map.Lumps[15] = RecoveryTests.Records();
+        var map = RecoveryTests.Lzma(new Bsp(), root); map.Lumps[0] = T.Utf8(Entities);
         string bsp = T.Write(root, "work/carte.bsp", map.Build()), vmf = Path.Combine(root, "work", "out", "carte.vmf");
         byte[] before = File.ReadAllBytes(bsp);
         var r = Wrapper(launcher, vmf, bsp);
