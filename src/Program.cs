@@ -127,7 +127,7 @@ public static class Program
         }
         catch (Exception e)
         {
-            if (!(e is IOException || e is InvalidDataException || e is ArgumentException || e is UnauthorizedAccessException)) throw;
+            if (!(e is IOException || e is InvalidDataException || e is ArgumentException || e is UnauthorizedAccessException || e is KeyNotFoundException || e is InvalidCastException || e is FormatException)) throw;
             error.WriteLine(e.Message); return 1;
         }
     }

@@ -210,6 +210,9 @@ public class BspCommandTests
         var missing = T.Run("vhv", bsp, staging(new[] { Vhv(1234) }));
         Assert.Equal(1, missing.Code); Assert.Contains("LDR : VHV absent pour le prop 1 (models/props/crate.mdl).", missing.Output);
         Assert.Contains("livraison refusée", T.Run("vhv", bsp, staging(new byte[0][])).Output);
+        string unlit = T.Write(dir, "sans-vhv.bsp", new Bsp().Props(new[] { "models/props/crate.mdl" }, new ushort[] { 0 }, Bsp.Prop(Zero3, Zero3, 0), Bsp.Prop(Zero3, Zero3, 0, flags: 0x40)).Build());
+        Assert.Equal(0, T.Run("vhv", unlit, staging(new[] { Vhv(1234) })).Code);
+        Assert.Contains("sp_1.vhv : fichier présent malgré disablevertexlighting.", T.Run("vhv", unlit, staging(new[] { Vhv(1234), Vhv(1234) })).Output);
     }
 
     [Fact]

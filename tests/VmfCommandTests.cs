@@ -144,6 +144,11 @@ public class VmfCommandTests
             Assert.Equal(c.Item3, r.Error.Trim());
             Assert.False(File.Exists(Path.Combine(dir, "out.vmf")));
         }
+        foreach (var wrong in new[] { Lights(), Access() })
+        {
+            string dir = T.Dir(); var r = T.Run(Chain(dir, Map(), wrong));
+            Assert.Equal(1, r.Code); Assert.False(File.Exists(Path.Combine(dir, "out.vmf")));
+        }
     }
 
     [Fact]
