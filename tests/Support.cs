@@ -103,12 +103,12 @@ sealed class Bsp
         })));
         return this;
     }
-    public static byte[] Prop(float[] origin, float[] angles, ushort model, ushort firstLeaf = 0, ushort leafCount = 1, byte solid = 6, int skin = 0, float fadeMin = 0, float fadeMax = 0, float fadeScale = 1, byte flags = 0)
+    public static byte[] Prop(float[] origin, float[] angles, ushort model, ushort firstLeaf = 0, ushort leafCount = 1, byte solid = 6, int skin = 0, float fadeMin = 0, float fadeMax = 0, float fadeScale = 1, uint flags = 0)
     {
         return T.B(w =>
         {
-            w.Floats(origin); w.Floats(angles); w.Write(model); w.Write(firstLeaf); w.Write(leafCount); w.Write(solid); w.Write(flags);
-            w.Write(skin); w.Write(fadeMin); w.Write(fadeMax); w.Floats(origin); w.Write(fadeScale); w.Write(0); w.Write(-1); w.Write(0);
+            w.Floats(origin); w.Floats(angles); w.Write(model); w.Write(firstLeaf); w.Write(leafCount); w.Write(solid); w.Write((byte)0);
+            w.Write(skin); w.Write(fadeMin); w.Write(fadeMax); w.Floats(origin); w.Write(fadeScale); w.Write(0); w.Write(flags); w.Write(0);
         });
     }
     /// <summary>Texture names (lumps 43/44), one texdata (lump 2) and one texinfo (lump 6) per name, with its flags.</summary>

@@ -30,8 +30,8 @@ public static class VertexLightingCompatibility
         fs.Seek(leaves*2L,SeekOrigin.Current);int propCount=r.ReadInt32();if(propCount<0||propCount>65535)throw new IOException("Contrôle VHV : nombre de props invalide.");
         long start=fs.Position,end=lo+(long)ll;long rest=end-start;if(propCount==0)return result;if(rest<0||rest%propCount!=0)throw new IOException("Contrôle VHV : entrées sprp incohérentes.");
         int size=(int)(rest/propCount);if(size<56||size>100)throw new IOException("Contrôle VHV : format sprp inconnu.");
-        // Champs lus : origine, angles, nom:ushort ; seule l'entrée v10 de 72 octets a ses flags:byte
-        // interprétés (offset 31). Les autres versions restent lues, sans flags.
+        // Champs lus : origine, angles, nom:ushort ; seule l'entrée v10 de 72 octets a ses flags:uint
+        // interprétés (offset 64). Les autres versions restent lues, sans flags.
         knownFlags=(lver==10 && size==72);
         for(int k=0;k<propCount;k++)
         {
@@ -42,8 +42,8 @@ public static class VertexLightingCompatibility
           uint propFlags=0;
           if(knownFlags)
           {
-            fs.Position=start+(long)k*size+31;
-            propFlags=r.ReadByte();
+            fs.Position=start+(long)k*size+64;
+            propFlags=r.ReadUInt32();
           }
           result.Add(new Prop{Model=names[model],Flags=propFlags,Transform=t});
         }
