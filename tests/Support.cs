@@ -7,6 +7,9 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Web.Script.Serialization;
 
+// The passes keep their reports in static Last* fields: the test classes run one after another.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 /// <summary>Shared test helpers: temporary folders, the command entry, hashes, zips and small binary writers.</summary>
 static class T
 {
