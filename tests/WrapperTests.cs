@@ -84,7 +84,7 @@ public class WrapperTests
     }
     static string Profile(byte[] file)
     {
-        string shipped = File.ReadAllText(Path.Combine(Root, "src", "map_atelier_release1.0.1", "MapAtelierPortable", "Src", "inactivepanels.json"));
+        string shipped = File.ReadAllText(Path.Combine(Root, "src", "inactivepanels.json"));
         var profile = T.Parse(shipped); var ketto = (Dictionary<string, object>)((object[])profile["sources"])[1];
         ketto["geometry_and_worldlight_lumps"] = new[] { 1, 2, 3, 5, 6, 10, 14, 15, 17, 18, 19, 26, 33, 43, 44, 54 }.Select(l => new Dictionary<string, object> {
             {"lump", l}, {"bytes", Bsp.Lump(file, l).Length}, {"version", BitConverter.ToInt32(file, 16 + l * 16)}, {"sha256", T.Sha(Bsp.Lump(file, l))} }).ToArray();
