@@ -49,7 +49,7 @@ public static class FpsVisibilityOptimizer
             Stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
             try
             {
-                if (Stream.Length < 1036 || Stream.Length >= MaximumBsp) throw new IOException("Taille du BSP non prise en charge.");
+                if (Stream.Length < HeaderBytes || Stream.Length >= MaximumBsp) throw new IOException("Taille du BSP non prise en charge.");
                 Header = Read(0, HeaderBytes, HeaderBytes);
                 if (Encoding.ASCII.GetString(Header, 0, 4) != "VBSP" || I(Header, 4) != 20)
                     throw new IOException("Ce mode accepte les cartes BSP Source version 20.");
@@ -377,12 +377,12 @@ public static class FpsVisibilityOptimizer
             starts[i] = at;
         }
         int header = 4 + c.ModelCount * 128;
-        using (MemoryStream messageOut = new MemoryStream())
-        using (BinaryWriter message = new BinaryWriter(messageOut))
+        using (MemoryStream sprpStream = new MemoryStream())
+        using (BinaryWriter sprpWriter = new BinaryWriter(sprpStream))
         {
-            message.Write(c.Sprp, 0, header); message.Write(table.Count); foreach (ushort n in table) message.Write(n); message.Write(c.PropCount);
-            for (int i = 0; i < c.PropCount; i++) { byte[] row = new byte[72]; Buffer.BlockCopy(c.Sprp, c.PropStart + i * 72, row, 0, 72); Put16(row, 26, checked((ushort)starts[i])); Put16(row, 28, checked((ushort)newRefs[i].Length)); message.Write(row); }
-            message.Flush(); plan.Sprp = messageOut.ToArray();
+            sprpWriter.Write(c.Sprp, 0, header); sprpWriter.Write(table.Count); foreach (ushort n in table) sprpWriter.Write(n); sprpWriter.Write(c.PropCount);
+            for (int i = 0; i < c.PropCount; i++) { byte[] row = new byte[72]; Buffer.BlockCopy(c.Sprp, c.PropStart + i * 72, row, 0, 72); Put16(row, 26, checked((ushort)starts[i])); Put16(row, 28, checked((ushort)newRefs[i].Length)); sprpWriter.Write(row); }
+            sprpWriter.Flush(); plan.Sprp = sprpStream.ToArray();
         }
         plan.Eligible = true; plan.Changed = shortened; plan.Reason = "Optimisation disponible : " + shortened + " props peuvent utiliser moins de références de visibilité, sans changer leur géométrie.";
         report["eligible"] = true; report["reason"] = plan.Reason; report["unique_leaf_references_before"] = c.References.Length; report["unique_leaf_references_after"] = table.Count;
@@ -405,15 +405,15 @@ public static class FpsVisibilityOptimizer
             for (int r = 0; r < 3; r++) for (int c = 0; c < 4; c++) { double expected = r == c ? 1 : 0; if (Math.Abs(F(mdl, bone + 96 + (r * 4 + c) * 4) - expected) > 0.00001) throw new IOException("Matrice de pose non triviale ; références conservées."); }
         }
         if (vvd.Length < 64 || Encoding.ASCII.GetString(vvd, 0, 4) != "IDSV" || I(vvd, 4) != 4 || U32(mdl, 8) != U32(vvd, 8)) throw new IOException("Modèle et sommets incompatibles ; références conservées.");
-        int bounds = I(vvd, 12), verts = I(vvd, 16), fixups = I(vvd, 48), vertexOffset = I(vvd, 52), fixupOffset = I(vvd, 56);
-        if (bounds < 1 || bounds > 8 || verts <= 0 || verts > 10000000 || fixupOffset < 64 || fixupOffset + verts * 48L > vvd.Length || fixups < 0 || fixups > verts || vertexOffset < 0 || fixups > 0 && (vertexOffset < 64 || vertexOffset + fixups * 12L > vvd.Length)) throw new IOException("Table de sommets VVD invalide.");
-        int previous = verts; for (int i = 0; i < bounds; i++) { int v = I(vvd, 16 + i * 4); if (v < 0 || v > previous) throw new IOException("Niveaux de détail VVD invalides."); previous = v; }
-        for (int i = 0; i < fixups; i++) { int o = vertexOffset + i * 12, lod = I(vvd, o), first = I(vvd, o + 4), count = I(vvd, o + 8); if (lod < 0 || lod >= bounds || first < 0 || count < 0 || (long)first + count > verts) throw new IOException("Correction de sommets VVD invalide."); }
+        int lods = I(vvd, 12), verts = I(vvd, 16), fixups = I(vvd, 48), fixupOffset = I(vvd, 52), vertexOffset = I(vvd, 56);
+        if (lods < 1 || lods > 8 || verts <= 0 || verts > 10000000 || vertexOffset < 64 || vertexOffset + verts * 48L > vvd.Length || fixups < 0 || fixups > verts || fixupOffset < 0 || fixups > 0 && (fixupOffset < 64 || fixupOffset + fixups * 12L > vvd.Length)) throw new IOException("Table de sommets VVD invalide.");
+        int previous = verts; for (int i = 0; i < lods; i++) { int v = I(vvd, 16 + i * 4); if (v < 0 || v > previous) throw new IOException("Niveaux de détail VVD invalides."); previous = v; }
+        for (int i = 0; i < fixups; i++) { int o = fixupOffset + i * 12, lod = I(vvd, o), first = I(vvd, o + 4), count = I(vvd, o + 8); if (lod < 0 || lod >= lods || first < 0 || count < 0 || (long)first + count > verts) throw new IOException("Correction de sommets VVD invalide."); }
         Bounds output = new Bounds();
         for (int v = 0; v < 2; v++) { int mo = 104 + v * 24, vo = mo + 12; for (int i = 0; i < 3; i++) if (F(mdl, mo + i * 4) > F(mdl, vo + i * 4)) throw new IOException("Bornes MDL inversées."); output.Add(F(mdl, mo), F(mdl, mo + 4), F(mdl, mo + 8)); output.Add(F(mdl, vo), F(mdl, vo + 4), F(mdl, vo + 8)); }
         for (int i = 0; i < verts; i++)
         {
-            int o = fixupOffset + i * 48, weights = vvd[o + 15];
+            int o = vertexOffset + i * 48, weights = vvd[o + 15];
             if (weights > 1 || (boneCount == 0 && weights != 0) || (weights == 1 && (vvd[o + 12] != 0 || Math.Abs(F(vvd, o) - 1.0) > 0.001))) throw new IOException("Sommets à déformation osseuse ; références conservées.");
             for (int b = 0; b < 3; b++) F(vvd, o + b * 4);
             int p = o + 16; output.Add(F(vvd, p), F(vvd, p + 4), F(vvd, p + 8));
@@ -469,14 +469,14 @@ public static class FpsVisibilityOptimizer
         if (index < 0 || U16(end, index + 4) != 0 || U16(end, index + 6) != 0 || U16(end, index + 8) != U16(end, index + 10)) throw new IOException("Répertoire ZIP invalide.");
         int count = U16(end, index + 10); uint size = U32(end, index + 12), offset = U32(end, index + 16);
         if (count == 0xFFFF || offset == uint.MaxValue || size == uint.MaxValue || (long)offset + size > l.Length - tail + index) throw new IOException("Pakfile ZIP64 ou hors limites.");
-        long p = offset, end0 = (long)offset + size;
+        long p = offset, directoryEnd = (long)offset + size;
         for (int i = 0; i < count; i++)
         {
-            if (p + 46 > end0) throw new IOException("Répertoire ZIP tronqué.");
+            if (p + 46 > directoryEnd) throw new IOException("Répertoire ZIP tronqué.");
             byte[] h = c.Read(l.Offset + p, 46, 46);
             if (U32(h, 0) != 0x02014B50) throw new IOException("En-tête ZIP invalide.");
             int nameBytes = U16(h, 28), extra = U16(h, 30), comment = U16(h, 32);
-            if (nameBytes == 0 || p + 46L + nameBytes + extra + comment > end0) throw new IOException("Nom ZIP invalide.");
+            if (nameBytes == 0 || p + 46L + nameBytes + extra + comment > directoryEnd) throw new IOException("Nom ZIP invalide.");
             string name = Encoding.UTF8.GetString(c.Read(l.Offset + p + 46, nameBytes, 65535)); p += 46 + nameBytes + extra + comment;
             if (name.EndsWith("/")) { SafePath(name.TrimEnd('/')); continue; }
             string safe = SafePath(name);
@@ -484,10 +484,10 @@ public static class FpsVisibilityOptimizer
             if ((U16(h, 8) & 1) != 0 || e.Size == uint.MaxValue || e.Compressed == uint.MaxValue || e.Offset == uint.MaxValue || e.Offset + 30UL + e.Compressed > offset || entries.ContainsKey(safe)) throw new IOException("Ressource ZIP ambiguë ou hors limites.");
             if (e.Method != 0 && e.Method != 8 && e.Method != 14) throw new IOException("Compression ZIP non prise en charge."); entries.Add(safe, e);
         }
-        if (p != end0) throw new IOException("Taille du répertoire ZIP incohérente.");
+        if (p != directoryEnd) throw new IOException("Taille du répertoire ZIP incohérente.");
         return entries;
     }
-    static string Seven(string gameRoot, string scratch)
+    static string SevenZip(string gameRoot, string scratch)
     {
         string given = Environment.GetEnvironmentVariable("PELDAVAN_SEVENZIP"); if (!string.IsNullOrEmpty(given) && File.Exists(given)) return Path.GetFullPath(given);
         string[] candidates = { Path.Combine(Directory.GetParent(scratch).FullName, "7z.exe"), Path.Combine(gameRoot ?? "", "bin", "7z.exe") };
@@ -516,7 +516,7 @@ public static class FpsVisibilityOptimizer
         }
         using (FileStream f = new FileStream(zip, FileMode.CreateNew, FileAccess.Write, FileShare.None)) c.Copy(c.Lumps[40].Offset, c.Lumps[40].Length, f);
         File.WriteAllLines(list, needed.Select(n => pak[n].Name).ToArray(), new UTF8Encoding(false));
-        string seven = Seven(gameRoot, scratch), sep = " "; string args = string.Join(sep, new[] { "x", "-y", "-bd", "-bso0", "-bsp0", "-scsUTF-8", "-o" + assets, zip, "@" + list }.Select(Quote));
+        string seven = SevenZip(gameRoot, scratch); string args = string.Join(" ", new[] { "x", "-y", "-bd", "-bso0", "-bsp0", "-scsUTF-8", "-o" + assets, zip, "@" + list }.Select(Quote));
         ProcessStartInfo info = new ProcessStartInfo(seven, args) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = scratch, RedirectStandardOutput = true, RedirectStandardError = true };
         StringBuilder log = new StringBuilder();
         using (Process p = new Process()) { p.StartInfo = info; p.OutputDataReceived += delegate(object s, DataReceivedEventArgs e) { if (e.Data != null) lock (log) if (log.Length < 65536) log.AppendLine(e.Data); }; p.ErrorDataReceived += delegate(object s, DataReceivedEventArgs e) { if (e.Data != null) lock (log) if (log.Length < 65536) log.AppendLine(e.Data); }; p.Start(); p.BeginOutputReadLine(); p.BeginErrorReadLine(); p.WaitForExit(); if (p.ExitCode != 0) throw new IOException("Impossible de vérifier les modèles du pakfile (7-Zip " + p.ExitCode + "). " + log); }
@@ -528,17 +528,17 @@ public static class FpsVisibilityOptimizer
 
     static void WriteOutput(Context c, byte[] sprp, string output, string sourceHash)
     {
-        const long maximum = 2146435072L; long table = Align(c.Stream.Length), data = Align(table + 4 + (long)c.Games.Count * 16);
+        long table = Align(c.Stream.Length), data = Align(table + 4 + (long)c.Games.Count * 16);
         int[] offsets = new int[c.Games.Count];
-        for (int i = 0; i < c.Games.Count; i++) { GameEntry g = c.Games[i]; int n = g.Id == StaticPropsId ? sprp.Length : g.Length; if (n == 0) { offsets[i] = 0; continue; } if (data + n >= maximum) throw new IOException("La copie optimisée dépasserait la taille maximale du BSP."); offsets[i] = checked((int)data); data = Align(data + n); }
+        for (int i = 0; i < c.Games.Count; i++) { GameEntry g = c.Games[i]; int n = g.Id == StaticPropsId ? sprp.Length : g.Length; if (n == 0) { offsets[i] = 0; continue; } if (data + n >= MaximumBsp) throw new IOException("La copie optimisée dépasserait la taille maximale du BSP."); offsets[i] = checked((int)data); data = Align(data + n); }
         int tableBytes = checked((int)(data - table)); string dir = Path.GetDirectoryName(output); if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
-        string tempPath = output + ".fps-" + Guid.NewGuid().ToString("N").Substring(0, 8); bool keep = false;
+        string tempPath = output + ".fps-" + Guid.NewGuid().ToString("N").Substring(0, 8); bool discard = false;
         try
         {
             using (FileStream f = new FileStream(tempPath, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None))
             using (BinaryWriter w = new BinaryWriter(f))
             {
-                keep = true; c.Copy(0, c.Stream.Length, f); while (f.Position < table) w.Write((byte)0);
+                discard = true; c.Copy(0, c.Stream.Length, f); while (f.Position < table) w.Write((byte)0);
                 w.Write(c.Games.Count);
                 for (int i = 0; i < c.Games.Count; i++) { GameEntry g = c.Games[i]; w.Write(g.Id); w.Write(g.Flags); w.Write(g.Version); w.Write(offsets[i]); w.Write(g.Id == StaticPropsId ? sprp.Length : g.Length); }
                 for (int i = 0; i < c.Games.Count; i++) { GameEntry g = c.Games[i]; if (offsets[i] == 0) continue; while (f.Position < offsets[i]) w.Write((byte)0); if (g.Id == StaticPropsId) w.Write(sprp); else c.Copy(g.Offset, g.Length, f); }
@@ -554,8 +554,8 @@ public static class FpsVisibilityOptimizer
                 for (int i = 0; i < c.Games.Count; i++) if (c.Games[i].Id != result.Games[i].Id || c.Games[i].Flags != result.Games[i].Flags || c.Games[i].Version != result.Games[i].Version) throw new IOException("Répertoire GAME_LUMP modifié de manière inattendue.");
             }
             if (Hash(c.Stream) != sourceHash) throw new IOException("La carte d'origine a changé pendant l'analyse. Aucune copie optimisée publiée.");
-            File.Move(tempPath, output); keep = false;
+            File.Move(tempPath, output); discard = false;
         }
-        finally { if (keep && File.Exists(tempPath)) File.Delete(tempPath); }
+        finally { if (discard && File.Exists(tempPath)) File.Delete(tempPath); }
     }
 }
