@@ -106,7 +106,7 @@ public static class CompilerModelOverrides
         var t = Array(rigid["translation"]).Select(x => Convert.ToDouble(x, CultureInfo.InvariantCulture)).ToArray();
         if (actual.Count != sourceProps.Count) { LastReport = "Priorité privée de modèles : non appliquée, instances différentes de la preuve.\r\n"; return; }
         // Each source instance must have exactly one current counterpart at origin plus t.
-        var unmatched = new HashSet<int>();
+        var matched = new HashSet<int>();
         foreach (var p in sourceProps)
         {
             var sp = Obj(p);
@@ -114,9 +114,9 @@ public static class CompilerModelOverrides
             var expectedAngles = Array(sp["angles"]).Select(x => Convert.ToDouble(x, CultureInfo.InvariantCulture)).ToArray();
             int found = -1;
             for (int i = 0; i < actual.Count; i++)
-                if (!unmatched.Contains(i) && Enumerable.Range(0, 3).All(k => Math.Abs(actual[i][k] - expectedOrigin[k] - t[k]) < .01 && Math.Abs(actual[i][k+3] - expectedAngles[k]) < .01)) { found = i; break; }
+                if (!matched.Contains(i) && Enumerable.Range(0, 3).All(k => Math.Abs(actual[i][k] - expectedOrigin[k] - t[k]) < .01 && Math.Abs(actual[i][k+3] - expectedAngles[k]) < .01)) { found = i; break; }
             if (found < 0) { LastReport = "Priorité privée de modèles : non appliquée, position/orientation différente de la preuve.\r\n"; return; }
-            unmatched.Add(found);
+            matched.Add(found);
         }
         byte[] zip; using (var ms = new MemoryStream()) { archive.CopyTo(ms); zip = ms.ToArray(); }
         if (Hash(zip) != (string)pm["zip_sha256"]) throw new IOException("Archive de modèle privé différente de sa preuve.");
@@ -131,8 +131,8 @@ public static class CompilerModelOverrides
                 if (e.FullName.EndsWith("/")) continue;
                 string path = Safe(e.FullName);
                 if (!expected.ContainsKey(path)) throw new IOException("Ressource privée sans preuve.");
-                using (var s = e.Open()) using (var ms2 = new MemoryStream())
-                { s.CopyTo(ms2); byte[] b = ms2.ToArray(); if (Hash(b) != expected[path]) throw new IOException("Modèle privé différent de sa source : " + path); replacements[path] = b; }
+                using (var s = e.Open()) using (var copy = new MemoryStream())
+                { s.CopyTo(copy); byte[] b = copy.ToArray(); if (Hash(b) != expected[path]) throw new IOException("Modèle privé différent de sa source : " + path); replacements[path] = b; }
             }
         }
         if (replacements.Count != expected.Count) throw new IOException("Famille de modèle privée incomplète.");
@@ -168,7 +168,7 @@ public static class CompilerModelOverrides
                         // The trusted archive overrides an existing entry of the same name;
                         // the previous entry must not survive in the stored ZIP.
                         if(!replacements.ContainsKey(path))
-                            using(var s=e.Open()) using(var ms3=new MemoryStream()){ s.CopyTo(ms3); all.Add(path,ms3.ToArray()); }
+                            using(var s=e.Open()) using(var copy=new MemoryStream()){ s.CopyTo(copy); all.Add(path,copy.ToArray()); }
                     }
         }
         foreach (var kv in replacements) all[Safe(kv.Key)] = kv.Value;

@@ -229,7 +229,7 @@ public static class InactiveLightHelperQuarantine
 
   private static HashSet<int> Brushes (Source s, int model)
   {
-    var models = s.Lump (14); var nodes = s.Lump (5); var leaves = s.Lump (10); var faces = s.Lump (17);
+    var models = s.Lump (14); var nodes = s.Lump (5); var leaves = s.Lump (10); var leafBrushes = s.Lump (17);
     if (model < 0 || model >= models.Length / 48 || Int (s.Header, 176) != 1)
       throw new IOException ("Propriétaire inline BSP invalide.");
     var brushes = new HashSet<int> ();
@@ -249,7 +249,7 @@ public static class InactiveLightHelperQuarantine
       if (leaf < 0 || leaf >= leaves.Length / 32)
         throw new IOException ("Feuille inline BSP hors limites.");
       int first = UShort(leaves, leaf * 32 + 24), count = UShort(leaves, leaf * 32 + 26);
-      for (int i = 0; i < count; i++) brushes.Add(UShort(faces, (first + i) * 2));
+      for (int i = 0; i < count; i++) brushes.Add(UShort(leafBrushes, (first + i) * 2));
     }
     return brushes;
   }
@@ -419,7 +419,7 @@ public static class InactiveLightHelperQuarantine
     string result=kept.ToString();
     Parse(result);
     var q=new StringBuilder("// Quarantine backup only; never compiled automatically.\r\n// Original owning entities are copied verbatim. For mixed parents this backup also retains their unmatched children; those children stay unchanged in the main VMF.\r\nversioninfo\r\n{\r\n \"editorversion\" \"400\"\r\n \"mapversion\" \"1\"\r\n}\r\nworld\r\n{\r\n \"id\" \"1\"\r\n \"classname\" \"worldspawn\"\r\n}\r\n");
-    foreach (var r in owners) q.Append(vmfText.Substring(r.Start,r.End-r.Start)).Append("\r\n");
+    foreach (var owner in owners) q.Append(vmfText.Substring(owner.Start,owner.End-owner.Start)).Append("\r\n");
     if (matches.Count > 0) Parse(q.ToString());
     LastRemoved=matches.Count;
     LastQuarantine=matches.Count==0?"":q.ToString();

@@ -71,16 +71,16 @@ public static class SkyLightingHelper {
 			new[]{min[0],min[1],max[2]}, new[]{max[0],min[1],max[2]}, new[]{max[0],max[1],max[2]}, new[]{min[0],max[1],max[2]}};
 		int[][] faceVerts = { new[]{0,1,2,3}, new[]{4,7,6,5}, new[]{0,3,7,4}, new[]{1,5,6,2}, new[]{0,4,5,1}, new[]{3,2,6,7} };
 		float[][] planes = { new float[]{0,0,1,(float)min[2]}, new float[]{0,0,-1,(float)-max[2]}, new float[]{1,0,0,(float)min[0]}, new float[]{-1,0,0,(float)-max[0]}, new float[]{0,1,0,(float)min[1]}, new float[]{0,-1,0,(float)-max[1]} };
-		var vb=new byte[96]; var vb1=new byte[120]; var eb=new byte[96]; var sb=new byte[96]; var fb=new byte[336];
+		var vb=new byte[96]; var pb=new byte[120]; var eb=new byte[96]; var sb=new byte[96]; var fb=new byte[336];
 		for (int i=0;i<8;i++) for (int c=0;c<3;c++) PutF(vb,i*12+c*4,(float)p[i][c]);
 		for(int f=0;f<6;f++){
-			for(int c=0;c<4;c++)PutF(vb1,f*20+c*4,planes[f][c]); PutI(vb1,f*20+16,f<2?2:(f<4?0:1));
+			for(int c=0;c<4;c++)PutF(pb,f*20+c*4,planes[f][c]); PutI(pb,f*20+16,f<2?2:(f<4?0:1));
 			for(int e=0;e<4;e++){int ed=(f*4+e)*4;PutH(eb,ed,baseV+faceVerts[f][e]);PutH(eb,ed+2,baseV+faceVerts[f][(e+1)%4]); PutI(sb,ed,baseE+f*4+e);}
 			int o=f*56; PutH(fb,o,basePl+f); fb[o+2]=0; fb[o+3]=1; PutI(fb,o+4,baseS+f*4); PutH(fb,o+8,4); PutH(fb,o+10,sky); PutH(fb,o+12,65535); PutH(fb,o+14,65535); for(int i=0;i<4;i++)fb[o+16+i]=255; PutI(fb,o+20,-1); PutI(fb,o+44,-1);
 			int a=f<2?0:(f<4?1:0), d=f<2?1:2; PutF(fb,o+24,(float)((max[a]-min[a])*(max[d]-min[d])));
 		}
 		var newModels=(byte[])models.Clone(); PutI(newModels,44,s.OriginalFaceCount+6);
-		var updates = new Dictionary<int,byte[]> { {1,Join(s.OriginalLumps[1],vb1)}, {3,Join(s.OriginalLumps[3],vb)}, {7,Join(faces,fb)}, {12,Join(s.OriginalLumps[12],eb)}, {13,Join(s.OriginalLumps[13],sb)}, {14,newModels} };
+		var updates = new Dictionary<int,byte[]> { {1,Join(s.OriginalLumps[1],pb)}, {3,Join(s.OriginalLumps[3],vb)}, {7,Join(faces,fb)}, {12,Join(s.OriginalLumps[12],eb)}, {13,Join(s.OriginalLumps[13],sb)}, {14,newModels} };
 		var versions=new Dictionary<int,int>(); foreach(int l in updates.Keys)versions[l]=I(b,16+16*l);
 		Append(path,b,updates,versions);
 		LastReport="Ciel temporaire pour le calcul d'éclairage : 6 faces SKY, 8 sommets, 24 arêtes et 6 plans. Aucun brush, volume de collision, node ou leaf ajouté. Bornes déclarées : "+string.Join(" ",min)+" / "+string.Join(" ",max)+". Les faces temporaires doivent être retirées immédiatement après RAD.\r\n";

@@ -70,7 +70,7 @@ public static class SourceSpriteResources
                 string path = Safe(e.FullName);
                 if (!expected.ContainsKey(path) || !seen.Add(path)) throw new IOException("Ressource de halo inattendue ou dupliquée.");
                 byte[] value;
-                using (var s = e.Open()) using (var out_ = new MemoryStream()) { s.CopyTo(out_); value = out_.ToArray(); }
+                using (var s = e.Open()) using (var copy = new MemoryStream()) { s.CopyTo(copy); value = copy.ToArray(); }
                 var expect = expected[path];
                 if (value.LongLength != Convert.ToInt64(expect["size"]) || Hash(value) != (string)expect["sha256"])
                     throw new IOException("Octets d'un halo différents du contenu monté : " + path);

@@ -9,16 +9,16 @@ public static class TechnicalSkySupport
     public static int LastAdded;
     public static string LastReport = "";
     public static string LastFingerprint = "";
-    static Dictionary<string, object> O(object o)
+    static Dictionary<string, object> Obj(object o)
     {
         var r = o as Dictionary<string, object>;
         if (r == null) throw new IOException("Profil de ciel technique invalide.");
         return r;
     }
-    static object[] A(object o) { return ((System.Collections.IEnumerable)o).Cast<object>().ToArray(); }
-    static double[] V(object o, int count)
+    static object[] Arr(object o) { return ((System.Collections.IEnumerable)o).Cast<object>().ToArray(); }
+    static double[] Vec(object o, int count)
     {
-        double[] r = A(o).Select(x => Convert.ToDouble(x, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+        double[] r = Arr(o).Select(x => Convert.ToDouble(x, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
         if (r.Length != count || r.Any(x => double.IsNaN(x) || double.IsInfinity(x))) throw new IOException("Coordonnée du ciel technique invalide.");
         return r;
     }
@@ -32,7 +32,7 @@ public static class TechnicalSkySupport
         LastAdded = 0; LastFingerprint = ""; LastReport = "Ciel technique non appliqué à une autre géométrie.\r\n";
         if (!qualified) return text;
         var js = new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = 2 * 1024 * 1024 };
-        var p = O(js.DeserializeObject(json));
+        var p = Obj(js.DeserializeObject(json));
         if ((string)p["schema"] != "mapatelier-created-technical-sky-support-v1" || (bool)p["authorized_for_isolated_test"] != true
             || (bool)p["created_not_source_geometry"] != true || (bool)p["source_light_environment_unchanged"] != true
             || (bool)p["original_source_sky5_preserved"] != true || (string)p["serialization_class"] != "func_detail"
@@ -40,15 +40,15 @@ public static class TechnicalSkySupport
             throw new IOException("Politique du ciel technique non qualifiée.");
         if (ProvenBrushRecovery.GeometryFingerprint(text) != (string)p["input_geometry_fingerprint_sha256"])
             throw new IOException("La géométrie d'entrée du ciel technique a changé.");
-        var q = O(p["qualification"]);
+        var q = Obj(p["qualification"]);
         string[] zero = { "all4925_actual_mesh_aabb_intersections", "all3840_retained_brush_aabb_intersections", "all1405_actual_displacement_mesh_aabb_intersections", "source765_emitter_origins_inside_volume" };
-        foreach (string k in zero) if (A(q[k]).Length != 0) throw new IOException("Le ciel technique couperait des données existantes.");
+        foreach (string k in zero) if (Arr(q[k]).Length != 0) throw new IOException("Le ciel technique couperait des données existantes.");
         if ((bool)q["restored_source_sky5_intersects"] || !(bool)q["within_16384"] || Convert.ToDouble(q["helper_diagonal"], System.Globalization.CultureInfo.InvariantCulture) >= 56000)
             throw new IOException("Limites géométriques du ciel technique non respectées.");
-        var b0 = A(p["domain_bounds"]).Select(v => V(v, 3)).ToArray();
-        if (b0.Length != 2 || !b0[0].SequenceEqual(new double[] { -16320, -16320, 16256 }) || !b0[1].SequenceEqual(new double[] { 16320, 16320, 16320 }))
+        var bounds = Arr(p["domain_bounds"]).Select(v => Vec(v, 3)).ToArray();
+        if (bounds.Length != 2 || !bounds[0].SequenceEqual(new double[] { -16320, -16320, 16256 }) || !bounds[1].SequenceEqual(new double[] { 16320, 16320, 16320 }))
             throw new IOException("Bornes différentes de la proposition auditée.");
-        var sides = A(p["sides"]); if (sides.Length != 6) throw new IOException("Ciel technique incomplet.");
+        var sides = Arr(p["sides"]); if (sides.Length != 6) throw new IOException("Ciel technique incomplet.");
         var baseSummary = ProvenBrushRecovery.InspectVmf(text);
         if (baseSummary.MaximumId > 2147483639) throw new IOException("Identifiants VMF épuisés.");
         int next = baseSummary.MaximumId;
@@ -58,18 +58,18 @@ public static class TechnicalSkySupport
             .Append(++next).Append("\"\r\n");
         foreach (object item in sides)
         {
-            var side = O(item);
+            var side = Obj(item);
             if ((string)side["material"] != "tools/toolsskybox") throw new IOException("Matériau inattendu du ciel technique.");
-            double[] n = V(side["domain_plane"], 4);
-            var pts = A(side["plane_points"]).Select(v => V(v, 3)).ToArray();
-            if (pts.Length != 3 || pts.Any(x => Enumerable.Range(0, 3).Any(i => x[i] < b0[0][i] || x[i] > b0[1][i])))
+            double[] plane = Vec(side["domain_plane"], 4);
+            var pts = Arr(side["plane_points"]).Select(v => Vec(v, 3)).ToArray();
+            if (pts.Length != 3 || pts.Any(x => Enumerable.Range(0, 3).Any(i => x[i] < bounds[0][i] || x[i] > bounds[1][i])))
                 throw new IOException("Plan hors de la frontière technique.");
-            double[] u = pts[0].Zip(pts[1], (a, c) => a - c).ToArray(), v2 = pts[2].Zip(pts[1], (a, c) => a - c).ToArray();
-            double[] nn = { u[1] * v2[2] - u[2] * v2[1], u[2] * v2[0] - u[0] * v2[2], u[0] * v2[1] - u[1] * v2[0] };
-            double len = Math.Sqrt(nn.Sum(x => x * x));
+            double[] u = pts[0].Zip(pts[1], (a, c) => a - c).ToArray(), v = pts[2].Zip(pts[1], (a, c) => a - c).ToArray();
+            double[] n = { u[1] * v[2] - u[2] * v[1], u[2] * v[0] - u[0] * v[2], u[0] * v[1] - u[1] * v[0] };
+            double len = Math.Sqrt(n.Sum(x => x * x));
             if (len == 0) throw new IOException("Plan technique nul.");
-            nn = nn.Select(x => x / len).ToArray();
-            if (Enumerable.Range(0, 3).Any(i => Math.Abs(nn[i] - n[i]) > 1e-6) || Math.Abs(nn.Zip(pts[0], (a, c) => a * c).Sum() - n[3]) > 0.01)
+            n = n.Select(x => x / len).ToArray();
+            if (Enumerable.Range(0, 3).Any(i => Math.Abs(n[i] - plane[i]) > 1e-6) || Math.Abs(n.Zip(pts[0], (a, c) => a * c).Sum() - plane[3]) > 0.01)
                 throw new IOException("Orientation d'un plan technique invalide.");
             sb.Append("\t\tside\r\n\t\t{\r\n\t\t\t\"id\" \"").Append(++next).Append("\"\r\n");
             foreach (string key in new[] { "plane", "material", "uaxis", "vaxis" })
