@@ -20,7 +20,7 @@ public static class ProvenBrushRecovery
         public int Lights;
         public int SpawnPoints;
         public int MaximumId;
-        public System.Collections.Generic.Dictionary<string, int> Classes = new System.Collections.Generic.Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        public Dictionary<string, int> Classes = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
     }
     public static int LastExcluded, LastRestored, LastRestoredFaces;
     public static bool LastMatched;
@@ -34,8 +34,8 @@ public static class ProvenBrushRecovery
         public string Name;
         public int Start, End;
         public Node Parent;
-        public System.Collections.Generic.List<Node> Children = new System.Collections.Generic.List<Node>();
-        public System.Collections.Generic.List<Property> Properties = new System.Collections.Generic.List<Property>();
+        public List<Node> Children = new List<Node>();
+        public List<Property> Properties = new List<Property>();
         public Property Get(string key) { return Properties.FirstOrDefault(p => p.Key.Text.Equals(key, StringComparison.OrdinalIgnoreCase)); }
         public string Value(string key) { var p = Get(key); return p == null ? null : p.Value.Text; }
     }
@@ -43,8 +43,8 @@ public static class ProvenBrushRecovery
     sealed class Solid
     {
         public Node Node, Owner;
-        public System.Collections.Generic.List<Node> Sides;
-        public System.Collections.Generic.List<double[]> Planes;
+        public List<Node> Sides;
+        public List<double[]> Planes;
     }
 
     static Node Parse(string text)
@@ -157,23 +157,23 @@ public static class ProvenBrushRecovery
         lines.Sort(StringComparer.Ordinal);
         using(SHA256 sha=SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(string.Join("\n", lines)))).Replace("-", "").ToLowerInvariant();
     }
-    static System.Collections.Generic.Dictionary<string, object> Obj(object value) { var d=value as System.Collections.Generic.Dictionary<string, object>; if(d==null) throw new IOException("Manifeste de provenance invalide."); return d; }
+    static Dictionary<string, object> Obj(object value) { var d=value as Dictionary<string, object>; if(d==null) throw new IOException("Manifeste de provenance invalide."); return d; }
     static List<object> Array(object value) { var a=value as System.Collections.IEnumerable; if(a==null || value is string) throw new IOException("Tableau de provenance invalide."); return a.Cast<object>().ToList(); }
     static double[] Vector(object value) { return Array(value).Select(v=>Convert.ToDouble(v, CultureInfo.InvariantCulture)).ToArray(); }
-    static string Field(System.Collections.Generic.Dictionary<string, object> o, string name) { object v; return o.TryGetValue(name, out v) ? v as string : null; }
+    static string Field(Dictionary<string, object> o, string name) { object v; return o.TryGetValue(name, out v) ? v as string : null; }
     static bool Same(double[] a, double[] b, double nt, double dt) { return a.Length==4 && b.Length==4 && Math.Abs(a[0]-b[0])<=nt && Math.Abs(a[1]-b[1])<=nt && Math.Abs(a[2]-b[2])<=nt && Math.Abs(a[3]-b[3])<=dt; }
     static bool SameSolid(Solid s, List<double[]> target, double nt, double dt)
     {
         if (s.Planes.Count != target.Count) return false;
-        var used=new System.Collections.Generic.HashSet<int>();
+        var used=new HashSet<int>();
         foreach(double[] p in target) { int found=-1; for(int i=0;i<s.Planes.Count;i++) if(!used.Contains(i) && Same(p,s.Planes[i],nt,dt)){found=i;break;} if(found<0)return false; used.Add(found); }
         return true;
     }
     static string CellKey(string owner,int count,int x,int y,int z,int d) { return owner+"|"+count+"|"+x+","+y+","+z+","+d; }
     static int Cell(double value,double factor) { return checked((int)Math.Floor(value*factor)); }
-    static System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<Solid>> PlaneIndex(List<Solid> solids)
+    static Dictionary<string, List<Solid>> PlaneIndex(List<Solid> solids)
     {
-        var result=new System.Collections.Generic.Dictionary<string, System.Collections.Generic.List<Solid>>(StringComparer.Ordinal);
+        var result=new Dictionary<string, List<Solid>>(StringComparer.Ordinal);
         foreach(Solid s in solids)
         {
             if(s.Owner==null) continue;
@@ -181,19 +181,19 @@ public static class ProvenBrushRecovery
             foreach(double[] p in s.Planes)
             {
                 string key=CellKey(owner,s.Planes.Count,Cell(p[0],1000),Cell(p[1],1000),Cell(p[2],1000),Cell(p[3],1));
-                System.Collections.Generic.List<Solid> bucket; if(!result.TryGetValue(key,out bucket)){bucket=new System.Collections.Generic.List<Solid>();result[key]=bucket;} bucket.Add(s);
+                List<Solid> bucket; if(!result.TryGetValue(key,out bucket)){bucket=new List<Solid>();result[key]=bucket;} bucket.Add(s);
             }
         }
         return result;
     }
-    static IEnumerable<Solid> Candidates(System.Collections.Generic.Dictionary<string,System.Collections.Generic.List<Solid>> index,string owner,List<double[]> planes)
+    static IEnumerable<Solid> Candidates(Dictionary<string,List<Solid>> index,string owner,List<double[]> planes)
     {
         if(planes.Count==0 || planes.Any(plane=>plane.Length!=4 || plane.Any(v=>double.IsNaN(v) || double.IsInfinity(v)))) throw new IOException("Plan de provenance invalide.");
         double[] p=planes[0];int px=Cell(p[0],1000),py=Cell(p[1],1000),pz=Cell(p[2],1000),dd=Cell(p[3],1);
-        var found=new System.Collections.Generic.HashSet<Solid>();
+        var found=new HashSet<Solid>();
         for(int dx=-1;dx<=1;dx++)for(int dy=-1;dy<=1;dy++)for(int dz=-1;dz<=1;dz++)for(int r=-1;r<=1;r++)
         {
-            System.Collections.Generic.List<Solid> bucket;
+            List<Solid> bucket;
             if(!index.TryGetValue(CellKey(owner,planes.Count,px+dx,py+dy,pz+dz,dd+r),out bucket)) continue;
             foreach(Solid s in bucket) if(found.Add(s)) yield return s;
         }
@@ -222,7 +222,7 @@ public static class ProvenBrushRecovery
         LastMatched=true;
         double nt=Convert.ToDouble(m["plane_normal_tolerance"], CultureInfo.InvariantCulture), dt=Convert.ToDouble(m["plane_distance_tolerance"], CultureInfo.InvariantCulture);
         if(nt>.0001 || dt>.05 || nt<=0 || dt<=0) throw new IOException("Tolérance de preuve excessive.");
-        List<Edit> edits=new List<Edit>(); System.Collections.Generic.HashSet<Solid> excluded=new System.Collections.Generic.HashSet<Solid>(), used=new System.Collections.Generic.HashSet<Solid>(); StringBuilder report=new StringBuilder();
+        List<Edit> edits=new List<Edit>(); HashSet<Solid> excluded=new HashSet<Solid>(), used=new HashSet<Solid>(); StringBuilder report=new StringBuilder();
         var planeIndex=PlaneIndex(solids);
         foreach(object item in Array(m["actions"]))
         {
@@ -240,7 +240,7 @@ public static class ProvenBrushRecovery
                 bool onlyListed=a.ContainsKey("restore_only_listed_sides") && Convert.ToBoolean(a["restore_only_listed_sides"], CultureInfo.InvariantCulture);
                 var sides=Array(a["sides"]);
                 if(sides.Count==0 || sides.Count>s.Sides.Count || (!onlyListed && sides.Count!=s.Sides.Count)) throw new IOException("Nombre de faces restaurées incohérent.");
-                var paired=new System.Collections.Generic.HashSet<int>();
+                var paired=new HashSet<int>();
                 foreach(object so in sides)
                 {
                     var f=Obj(so); double[] p=Vector(f["domain_plane"]); int index=-1;
@@ -257,7 +257,7 @@ public static class ProvenBrushRecovery
             else throw new IOException("Action de provenance inconnue.");
             report.Append("Brush ").Append(s.Node.Value("id")).Append(" / entité ").Append(s.Owner.Value("id")).Append(" : ").Append(action).Append("\r\n");
         }
-        var quarantined=new System.Collections.Generic.HashSet<Node>();
+        var quarantined=new HashSet<Node>();
         foreach(Solid s in excluded)
         {
             Node owner=s.Owner; var entitySolids=solids.Where(x=>x.Owner==owner).ToList(); Node chosen=entitySolids.All(x=>excluded.Contains(x))?owner:s.Node;
@@ -271,7 +271,7 @@ public static class ProvenBrushRecovery
         string final=output.ToString();
         List<Solid> check=Solids(Parse(final));
         if(check.Count!=solids.Count-LastExcluded) throw new IOException("Le contrôle du nombre de brushes corrigés a échoué.");
-        LastReport="Réparation limitée aux preuves des BSP sources, géométrie complète reconnue.\r\nVolumes outils orphelins inactifs exclus de la copie : "+LastExcluded+"\r\nBrushes conservés avec matériaux/UV d'origine restaurés : "+LastRestored+"\r\nFaces avec matériaux/UV d'origine rétablis : "+LastRestoredFaces+"\r\nLes volumes sans preuve complète sont conservés. Aucun classname ni éclairage n'est inventé.\r\nSource VMF inchangée.\r\n"+report.ToString();
+        LastReport="Réparation limitée aux preuves des BSP sources, géométrie complète reconnue.\r\nVolumes outils orphelins inactifs exclus de la copie : "+LastExcluded+"\r\nBrushes conservés avec matériaux/UV d'origine restaurés : "+LastRestored+"\r\nFaces avec matériaux/UV d'origine rétablis : "+LastRestoredFaces+"\r\nLes volumes sans preuve complète sont conservés. Aucun classname ni éclairage n'est inventé.\r\nSource VMF inchangée.\r\n"+report;
         return final;
     }
 

@@ -18,7 +18,7 @@ public static class TechnicalNorthSkySupport
         if (result == null) throw new IOException("Profil de ciel technique invalide.");
         return result;
     }
-    static object[] AsArray(object o) { return System.Linq.Enumerable.ToArray(((System.Collections.IEnumerable)o).Cast<object>()); }
+    static object[] AsArray(object o) { return ((System.Collections.IEnumerable)o).Cast<object>().ToArray(); }
     static double[] AsVector(object o, int count)
     {
         double[] result = AsArray(o).Select(x => Convert.ToDouble(x, CultureInfo.InvariantCulture)).ToArray();
@@ -78,7 +78,7 @@ public static class TechnicalNorthSkySupport
             add.Append("\t\t\t\"rotation\" \"0\"\r\n\t\t\t\"lightmapscale\" \"16\"\r\n\t\t\t\"smoothing_groups\" \"0\"\r\n\t\t}\r\n");
         }
         add.Append("\t}\r\n}\r\n");
-        string output = text + add.ToString();
+        string output = text + add;
         ProvenBrushRecovery.VmfSummary after = ProvenBrushRecovery.InspectVmf(output);
         if (after.Solids != before.Solids + 1 || after.Entities != before.Entities + 1 || after.StaticProps != before.StaticProps || after.Displacements != before.Displacements || after.Lights != before.Lights || after.SpawnPoints != before.SpawnPoints)
             throw new IOException("Conservation des données avant/après ciel technique invalide.");

@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 public static class VertexLightingCompatibility
 {
   public static List<string> LastErrors=new List<string>();public static List<string> LastWarnings=new List<string>();public static string LastReport="";public static int LastFiles,LastModels;
-  /*<summary>Lit les props statiques embarqués dans le BSP compilé, dans l'ordre du lump sprp.</summary>*/
+  /// <summary>Lit les props statiques embarqués dans le BSP compilé, dans l'ordre du lump sprp.</summary>
   private sealed class Prop{public string Model;public uint Flags;public float[] Transform;}
   private static List<Prop> ReadProps(string bsp,out bool knownFlags)
   {
@@ -52,12 +52,12 @@ public static class VertexLightingCompatibility
     }
     return result;
   }
-  /*<summary>Retourne origine et angles des props utilisant le MDL demandé.</summary>*/
+  /// <summary>Retourne origine et angles des props utilisant le MDL demandé.</summary>
   public static List<float[]> GetModelTransforms(string bsp,string model)
   {
     bool flags;return ReadProps(bsp,out flags).Where(p=>p.Model.Equals(model,StringComparison.OrdinalIgnoreCase)).Select(p=>p.Transform).ToList();
   }
-  /*<summary>Retourne les octets bruts du lump sprp du BSP.</summary>*/
+  /// <summary>Retourne les octets bruts du lump sprp du BSP.</summary>
   public static byte[] ReadSprpBytes(string bsp)
   {
     using(FileStream fs=File.OpenRead(bsp))using(BinaryReader r=new BinaryReader(fs))
@@ -77,7 +77,7 @@ public static class VertexLightingCompatibility
     return new byte[0];
   }
 
-  /*<summary>Contrôle les VHV, leur source MDL, leurs données de sommets et la couverture obligatoire des props.</summary>*/
+  /// <summary>Contrôle les VHV, leur source MDL, leurs données de sommets et la couverture obligatoire des props.</summary>
   public static void Validate(string bsp,string stagingRoot)
   {
     LastErrors=new List<string>();LastWarnings=new List<string>();LastFiles=0;LastModels=0;
