@@ -50,7 +50,7 @@ public static class RecoveredSourceSky
         if (Convert.ToDouble(t["yaw"], System.Globalization.CultureInfo.InvariantCulture) != 0 || pos[0] != 0 || pos[1] != 8512 || pos[2] != -11584)
             throw new IOException("Transformation du SKY différente de la source qualifiée.");
         var sides = Arr(p["sides"]); if (sides.Count != 6) throw new IOException("Le volume SKY source doit posséder six côtés.");
-        var baseSummary = ProvenBrushRecovery.InspectVmf(text); if (baseSummary.MaximumId > 2147483639) throw new IOException("Plus d'identifiants disponibles pour le SKY.");
+        var baseSummary = ProvenBrushRecovery.InspectVmf(text); if (baseSummary.MaximumId > int.MaxValue - 8) throw new IOException("Plus d'identifiants disponibles pour le SKY.");
         int next = baseSummary.MaximumId;
         var sb = new StringBuilder();
         sb.Append("\r\n// Volume SKY Ketto original5 rétabli : rôleDETAIL compilé, classname original inconnu.\r\n").Append("entity\r\n{\r\n\t\"id\" \"").Append(++next).Append("\"\r\n\t\"classname\" \"func_detail\"\r\n\tsolid\r\n\t{\r\n\t\t\"id\" \"").Append(++next).Append("\"\r\n");

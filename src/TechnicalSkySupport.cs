@@ -50,7 +50,7 @@ public static class TechnicalSkySupport
             throw new IOException("Bornes différentes de la proposition auditée.");
         var sides = Arr(p["sides"]); if (sides.Length != 6) throw new IOException("Ciel technique incomplet.");
         var baseSummary = ProvenBrushRecovery.InspectVmf(text);
-        if (baseSummary.MaximumId > 2147483639) throw new IOException("Identifiants VMF épuisés.");
+        if (baseSummary.MaximumId > int.MaxValue - 8) throw new IOException("Identifiants VMF épuisés.");
         int next = baseSummary.MaximumId;
         var sb = new StringBuilder();
         sb.Append("\r\n// AJOUT TECHNIQUE DÉCLARÉ : supportSKY pour le soleil Ketto, aucune lumière supplémentaire.\r\n");
